@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Win32;
 using System.Drawing;
 using System.Net;
 using System.Net.Http.Headers;
@@ -132,7 +133,7 @@ public sealed class InstallerForm : Form
         // Setting access_type=offline asks Google for a refresh token, which EnsureToken needs
         // once the access token gets close to expiry. The state is a random 32-hex-digit GUID that
         // is checked when the redirect comes back.
-        OpenUrl("https://accounts.google.com/o/oauth2/v2/auth?client_id="+E(ClientId)+"&redirect_uri="+E(redirect)+"&response_type=code&scope="+E(Scope)+"&access_type=offline&state="+state);
+        OpenUrl(GoogleUrl("https://accounts.google.com/o/oauth2/v2/auth?client_id="+E(ClientId)+"&redirect_uri="+E(redirect)+"&response_type=code&scope="+E(Scope)+"&access_type=offline&state="+state));
         // Only the first request is read here: the one Google's consent page redirects to. A
         // request that arrives first without a matching state or a code fails the whole install,
         // even if the real redirect comes later.
@@ -144,7 +145,7 @@ public sealed class InstallerForm : Form
             ?$"<!doctype html><html><head><meta charset='utf-8'><title>설치 진행 중</title></head><body style='font-family:Malgun Gothic,sans-serif;padding:30px'><h2>Google 승인이 완료되었습니다.</h2><p id='m'>학교 전용 장바구니 신호등을 만드는 중입니다. 잠시만 기다려 주세요.</p><script>async function go(){{try{{const r=await fetch('http://127.0.0.1:{port}/status?x='+Date.now(),{{cache:'no-store'}});const j=await r.json();if(j.url){{location.replace(j.url);return;}}}}catch(e){{}}setTimeout(go,500);}}go();</script></body></html>"
             :"<html><meta charset=utf-8><body>승인이 취소되었습니다.</body></html>";
         var bytes=Encoding.UTF8.GetBytes(page); ctx.Response.ContentType="text/html; charset=utf-8"; ctx.Response.ContentLength64=bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes); ctx.Response.Close();
+        await ctx.Response.OutputStream.WriteAsync(bytes,0,bytes.Length); ctx.Response.Close();
         // The browser gets its page before the error is checked, so the user sees a result even
         // when consent was refused. Stopping the listener here means no /status server is left
         // running.
@@ -157,7 +158,7 @@ public sealed class InstallerForm : Form
         // with the web app. The task is not awaited, so its errors never reach InstallAsync.
         _ = ServeOAuthStatusAsync(listener);
         var form=new Dictionary<string,string>{["client_id"]=ClientId,["client_secret"]=ClientSecret,["code"]=code,["grant_type"]="authorization_code",["redirect_uri"]=redirect};
-        var r=await http.PostAsync("https://oauth2.googleapis.com/token",new FormUrlEncodedContent(form)); string txt=await r.Content.ReadAsStringAsync();
+        var r=await http.PostAsync(GoogleUrl("https://oauth2.googleapis.com/token"),new FormUrlEncodedContent(form)); string txt=await r.Content.ReadAsStringAsync();
         if(!r.IsSuccessStatusCode) throw new Exception($"OAuth {(int)r.StatusCode}: {txt}");
         // The refresh_token may be absent, for example when the user has already granted this
         // client before. expires_in falls back to 3600 seconds when it is not given.
@@ -187,7 +188,7 @@ public sealed class InstallerForm : Form
                 ctx.Response.ContentType = "application/json; charset=utf-8";
                 ctx.Response.Headers["Cache-Control"] = "no-store";
                 ctx.Response.ContentLength64 = bytes.Length;
-                await ctx.Response.OutputStream.WriteAsync(bytes);
+                await ctx.Response.OutputStream.WriteAsync(bytes,0,bytes.Length);
                 ctx.Response.Close();
                 // Once a real URL has been served, the loop waits 1.5 s and then stops. The delay
                 // lets the page finish its redirect before the port closes.
@@ -208,7 +209,7 @@ public sealed class InstallerForm : Form
         // call throws.
         if(refreshToken==null) throw new Exception("Google 토큰이 없습니다.");
         var form=new Dictionary<string,string>{["client_id"]=ClientId,["client_secret"]=ClientSecret,["refresh_token"]=refreshToken,["grant_type"]="refresh_token"};
-        var r=await http.PostAsync("https://oauth2.googleapis.com/token",new FormUrlEncodedContent(form)); var txt=await r.Content.ReadAsStringAsync();
+        var r=await http.PostAsync(GoogleUrl("https://oauth2.googleapis.com/token"),new FormUrlEncodedContent(form)); var txt=await r.Content.ReadAsStringAsync();
         if(!r.IsSuccessStatusCode) throw new Exception($"토큰 갱신 {(int)r.StatusCode}: {txt}");
         var j=JsonNode.Parse(txt)!.AsObject(); accessToken=j["access_token"]!.GetValue<string>(); expires=DateTime.UtcNow.AddSeconds(j["expires_in"]?.GetValue<int>() ?? 3600);
     }
@@ -234,9 +235,10 @@ public sealed class InstallerForm : Form
         secrets.Add(new JsonArray{"관리자비밀번호",adminPin});
         secrets.Add(new JsonArray{"교직원접속코드",accessCode});
         secrets.Add(new JsonArray{"알림도우미키",helperKey});
-        // Under USER_ENTERED, an all-digit PIN may be stored as a number, so leading zeros could
-        // be lost. pinProps_ reads the displayed value.
-        await Api(HttpMethod.Put,$"https://sheets.googleapis.com/v4/spreadsheets/{id}/values/{E("상태!J1:K5")}?valueInputOption=USER_ENTERED",new JsonObject{["range"]="상태!J1:K5",["majorDimension"]="ROWS",["values"]=secrets});
+        // RAW keeps each value as text. Under USER_ENTERED an all-digit PIN such as 0123 would be
+        // stored as the number 123, and pinProps_, which reads the displayed value, would lose the
+        // leading zero.
+        await Api(HttpMethod.Put,$"https://sheets.googleapis.com/v4/spreadsheets/{id}/values/{E("상태!J1:K5")}?valueInputOption=RAW",new JsonObject{["range"]="상태!J1:K5",["majorDimension"]="ROWS",["values"]=secrets});
     }
 
     /// <summary>
@@ -408,7 +410,7 @@ load();setInterval(()=>load(false),15000);document.addEventListener('keydown',e=
     async Task<JsonObject> Api(HttpMethod method,string url,JsonNode? body)
     {
         await EnsureToken();
-        using var req=new HttpRequestMessage(method,url); req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",accessToken);
+        using var req=new HttpRequestMessage(method,GoogleUrl(url)); req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",accessToken);
         if(body!=null) req.Content=new StringContent(body.ToJsonString(),Encoding.UTF8,"application/json");
         var r=await http.SendAsync(req); string txt=await r.Content.ReadAsStringAsync();
         if(!r.IsSuccessStatusCode) throw new Exception($"{(int)r.StatusCode} {r.ReasonPhrase}: {txt}");
@@ -447,7 +449,92 @@ load();setInterval(()=>load(false),15000);document.addEventListener('keydown',e=
     /// </summary>
     static string E(string s) => Uri.EscapeDataString(s);
     /// <summary>
-    /// UseShellExecute=true is required on .NET Core for a URL to open in the default browser.
+    /// With GOOGLE_BASE_URL set (for example the stand-in in stubs/google), https://HOST/PATH
+    /// becomes GOOGLE_BASE_URL/HOST/PATH. Unset, the Google address is used as it is.
     /// </summary>
-    static void OpenUrl(string u) => Process.Start(new ProcessStartInfo(u){UseShellExecute=true});
+    static string GoogleUrl(string u) => Environment.GetEnvironmentVariable("GOOGLE_BASE_URL") is {Length:>0} b ? b.TrimEnd('/')+"/"+u.Substring("https://".Length) : u;
+    /// <summary>
+    /// UseShellExecute=true is required on .NET Core for a URL to open in the default browser.
+    /// Mono on Unix cannot shell-execute a URL, so there the URL goes to xdg-open as one argument.
+    /// </summary>
+    internal static void OpenUrl(string u) => Process.Start(Environment.OSVersion.Platform==PlatformID.Unix ? new ProcessStartInfo("xdg-open","\""+u+"\""){UseShellExecute=false} : new ProcessStartInfo(u){UseShellExecute=true});
+}
+
+public static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+        if(args.Length==3 && args[0]=="/helper") { var helper=new AlertHelper(args[1],args[2]); helper.Start(); Application.Run(helper); }
+        else Application.Run(new InstallerForm());
+    }
+
+    /// <summary>
+    /// This makes the PC that installed the web app the office alert PC. The current user's Run key
+    /// starts this exe as the helper at every sign-in, and the helper is also started now as its own
+    /// process.
+    /// </summary>
+    public static void InstallHelper(string webUrl, string helperKey)
+    {
+        string exe=typeof(Program).Assembly.Location, args=$"/helper \"{webUrl}\" {helperKey}";
+        using(var run=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) run.SetValue("SchoolCartAlertHelper",$"\"{exe}\" {args}");
+        Process.Start(new ProcessStartInfo(exe,args){UseShellExecute=false});
+    }
+}
+
+/// <summary>
+/// The office alert helper: a tray icon with no window. It polls the web app's ?api=stores list at
+/// once and then every 30 seconds, and shows a balloon for each cart that waits for the office and
+/// has not been shown before. Clicking the balloon or the icon opens the web app.
+/// </summary>
+sealed class AlertHelper : ApplicationContext
+{
+    readonly HttpClient http = new();
+    readonly NotifyIcon icon = new(){Icon=SystemIcons.Information,Text="학교 장바구니 신호등 알림",Visible=true};
+    readonly System.Windows.Forms.Timer timer = new(){Interval=30000};
+    readonly HashSet<string> seen = new();
+    readonly string webUrl, helperKey; string? lastError;
+
+    public AlertHelper(string webUrl, string helperKey)
+    {
+        this.webUrl=webUrl; this.helperKey=helperKey;
+        var menu=new ContextMenuStrip(); menu.Items.Add("열기",null,(_,__)=>InstallerForm.OpenUrl(webUrl)); menu.Items.Add("종료",null,(_,__)=>{ timer.Stop(); icon.Visible=false; ExitThread(); });
+        icon.ContextMenuStrip=menu; icon.BalloonTipClicked+=(_,__)=>InstallerForm.OpenUrl(webUrl); icon.MouseClick+=(_,e)=>{ if(e.Button==MouseButtons.Left) InstallerForm.OpenUrl(webUrl); };
+    }
+
+    internal void Start() { timer.Tick+=(_,__)=>Poll(); timer.Start(); Poll(); }
+
+    async void Poll() { foreach(var m in await PollAsync()) icon.ShowBalloonTip(10000,"학교 장바구니 신호등",m,ToolTipIcon.Info); }
+
+    /// <summary>
+    /// This fetches the list once and returns the messages to show. A failed request is reported
+    /// like any other answer that is not a list.
+    /// </summary>
+    internal async Task<List<string>> PollAsync()
+    {
+        string answer;
+        try { answer=await http.GetStringAsync(webUrl+"?api=stores&key="+Uri.EscapeDataString(helperKey)); }
+        catch(Exception ex) { answer=ex.Message; }
+        return Check(answer);
+    }
+
+    /// <summary>
+    /// A row waiting for the office (결제대기) is reported once, keyed by its requestId, or else by
+    /// its shop and start time. An answer that is not a list is reported once until it changes.
+    /// </summary>
+    internal List<string> Check(string answer)
+    {
+        var shown=new List<string>(); JsonArray? rows=null;
+        try { rows=JsonNode.Parse(answer) as JsonArray; } catch(JsonException) { }
+        if(rows==null) { if(answer!=lastError) shown.Add("알림 정보를 받지 못했습니다: "+answer); lastError=answer; return shown; }
+        lastError=null;
+        foreach(var row in rows)
+        {
+            string V(string k) => row?[k]?.ToString() ?? "";
+            if(V("status")!="결제대기") continue;
+            if(seen.Add(V("requestId") is {Length:>0} id ? id : V("store")+"\n"+V("startTime"))) shown.Add($"{V("store")} 구매 대기\n{V("user")} · {V("requisition")}");
+        }
+        return shown;
+    }
 }
