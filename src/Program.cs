@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using Microsoft.Win32;
+using System.Diagnostics;
 using System.Drawing;
 using System.Net;
 using System.Net.Http.Headers;
