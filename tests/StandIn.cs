@@ -72,15 +72,13 @@ sealed class StandIn : IDisposable
     }
 
     /// <summary>A google.script.run call as the page makes it: the answer's value, or its error.</summary>
-    public JsonNode? Run(Installed app, string fn, params object?[] args)
+    public JsonNode? Run(Installed app, string fn, params string[] args)
     {
-        var body = new JsonObject { ["fn"] = fn, ["args"] = JsonSerializerArgs(args) };
+        var body = new JsonObject { ["fn"] = fn, ["args"] = new JsonArray(args.Select(a => (JsonNode?)a).ToArray()) };
         var r = Http.PostAsync(app.WebUrl, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result;
         var j = JsonNode.Parse(r.Content.ReadAsStringAsync().Result)!;
         return j["error"] is JsonNode e ? throw new Exception(e.GetValue<string>()) : j["value"];
     }
-
-    static JsonArray JsonSerializerArgs(object?[] args) => new(args.Select(a => a == null ? null : JsonValue.Create(a)).ToArray<JsonNode?>());
 
     public string Get(Installed app, string query = "") => Http.GetStringAsync(app.WebUrl + query).Result;
 

@@ -12,7 +12,7 @@ public sealed class WebAppTests : IDisposable
     public WebAppTests() { app = google.Install("0123", "0456", "우리학교코드"); token = (string)Run("authenticateAccess", "우리학교코드")!["token"]!; }
     public void Dispose() => google.Dispose();
 
-    JsonNode? Run(string fn, params object?[] args) => google.Run(app, fn, args);
+    JsonNode? Run(string fn, params string[] args) => google.Run(app, fn, args);
     JsonNode? Store(string name) => Run("getState", token)!["stores"]!.AsArray().FirstOrDefault(s => (string)s!["store"]! == name);
     static string Status(JsonNode? store) => (string)store!["status"]!;
     static void Ok(JsonNode? answer) => Assert.True((bool)answer!["ok"]!, answer.ToJsonString());
