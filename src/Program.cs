@@ -447,7 +447,7 @@ load();setInterval(()=>load(false),15000);document.addEventListener('keydown',e=
     /// This percent-encodes a value so it can go in an OAuth query string or a Sheets range path
     /// segment.
     /// </summary>
-    static string E(string s) => Uri.EscapeDataString(s);
+    internal static string E(string s) => Uri.EscapeDataString(s);
     /// <summary>
     /// With GOOGLE_BASE_URL set (for example the stand-in in stubs/google), https://HOST/PATH
     /// becomes GOOGLE_BASE_URL/HOST/PATH. Unset, the Google address is used as it is.
@@ -514,7 +514,7 @@ sealed class AlertHelper : ApplicationContext
     internal async Task<List<string>> PollAsync()
     {
         string answer;
-        try { answer=await http.GetStringAsync(webUrl+"?api=stores&key="+Uri.EscapeDataString(helperKey)); }
+        try { answer=await http.GetStringAsync(webUrl+"?api=stores&key="+InstallerForm.E(helperKey)); }
         catch(Exception ex) { answer=ex.Message; }
         return Check(answer);
     }

@@ -37,16 +37,18 @@ public sealed class WebAppTests : IDisposable
     public void ATrafficLightShopGoesFromUseToCartToPurchaseOrIsCancelled()
     {
         Ok(Run("startUse", token, "G마켓", "홍길동", "실험재료"));
-        Assert.Equal("담는중", Status(Store("G마켓")));
-        Assert.Equal("홍길동", (string)Store("G마켓")!["user"]!);
+        var taken = Store("G마켓");
+        Assert.Equal("담는중", Status(taken));
+        Assert.Equal("홍길동", (string)taken!["user"]!);
         Refused("이미 다른 사용자가 사용 중입니다.", Run("startUse", token, "G마켓", "김철수", "문구"));
         Refused("구매 대기 상태가 아닙니다.", Run("completePurchase", token, "G마켓", "0123"));
         Ok(Run("finishCart", token, "G마켓"));
         Assert.Equal("결제대기", Status(Store("G마켓")));
         Refused("행정실 비밀번호가 맞지 않습니다.", Run("completePurchase", token, "G마켓", "123"));
         Ok(Run("completePurchase", token, "G마켓", "0123"));
-        Assert.Equal("사용가능", Status(Store("G마켓")));
-        Assert.Equal("", (string)Store("G마켓")!["user"]!);
+        var freed = Store("G마켓");
+        Assert.Equal("사용가능", Status(freed));
+        Assert.Equal("", (string)freed!["user"]!);
 
         Ok(Run("startUse", token, "옥션", "홍길동", "도서"));
         Ok(Run("cancelUse", token, "옥션"));
@@ -97,8 +99,9 @@ public sealed class WebAppTests : IDisposable
         Ok(Run("addStore", token, "0456", "문구몰", "https://a.example/", "신호등"));
         Assert.Equal(new[] { "G마켓", "옥션", "문구몰", "11번가", "다이소몰", "아이스크림몰" }, Run("getState", token)!["stores"]!.AsArray().Select(s => (string)s!["store"]!));
         Ok(Run("updateStore", token, "0456", "문구몰", "교구몰", "https://b.example/", "동시사용"));
-        Assert.Equal("동시사용가능", Status(Store("교구몰")));
-        Assert.Equal("https://b.example/", (string)Store("교구몰")!["url"]!);
+        var edited = Store("교구몰");
+        Assert.Equal("동시사용가능", Status(edited));
+        Assert.Equal("https://b.example/", (string)edited!["url"]!);
 
         Ok(Run("startUse", token, "옥션", "홍길동", "도서"));
         Refused("사용 중인 쇼핑몰은 수정할 수 없습니다.", Run("updateStore", token, "0456", "옥션", "옥션2", "https://a.example/", "신호등"));

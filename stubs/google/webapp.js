@@ -22,6 +22,7 @@ class TextOutput {
 }
 
 function range(sheet, row, col, rows, cols) {
+  const filled = value => Array.from({length: rows}, () => Array(cols).fill(value));
   const r = {
     getDisplayValues: () => sheet.read(row, col, rows, cols).map(vals => vals.map(display)),
     getDisplayValue: () => display(sheet.get(row, col)),
@@ -29,8 +30,8 @@ function range(sheet, row, col, rows, cols) {
       if (values.length !== rows || values.some(v => v.length !== cols)) throw new Error(`The number of rows or columns in the data does not match the range (${rows} x ${cols}).`);
       sheet.write(row, col, values); return r;
     },
-    setValue: value => r.setValues(Array.from({length: rows}, () => Array(cols).fill(value))),
-    clearContent: () => r.setValues(Array.from({length: rows}, () => Array(cols).fill(''))),
+    setValue: value => r.setValues(filled(value)),
+    clearContent: () => r.setValues(filled('')),
   };
   return r;
 }
