@@ -82,6 +82,29 @@ sealed class StandIn : IDisposable
 
     public string Get(Installed app, string query = "") => Http.GetStringAsync(app.WebUrl + query).Result;
 
+    /// <summary>
+    /// Draws these shops with the served page's own render in Node and runs the onclick of each card's
+    /// buttons: the calls they make, as name(arguments), or the error of one that does not run.
+    /// </summary>
+    public string[] Buttons(Installed app, JsonNode stores)
+    {
+        const string draw = """
+            const vm = require('vm'), [html, stores] = require('fs').readFileSync(0, 'utf8').split('\0');
+            let cards = ''; const el = {classList: {add() {}, remove() {}}, style: {}, insertAdjacentHTML(_, h) { cards += h; }};
+            const page = vm.createContext({document: {getElementById: () => el, addEventListener() {}}, localStorage: {getItem: () => ''}, location: {pathname: '/'}, setTimeout() {}, setInterval() {}});
+            vm.runInContext(html.slice(html.lastIndexOf('<script>') + 8, html.lastIndexOf('</script>')) + ';stores=' + stores + ';render()', page);
+            const calls = []; for (const f of ['start', 'finish', 'cancelU', 'completeP', 'requestConcurrent', 'completeConcurrent']) page[f] = (...a) => calls.push(f + '(' + a.join() + ')');
+            for (const [, js] of cards.matchAll(/onclick="([^"]*)"/g)) try { vm.runInContext(js.replace(/&quot;/g, '"').replace(/&lt;/g, '<').replace(/&gt;/g, '>').replace(/&amp;/g, '&'), page); } catch (e) { calls.push(e.message); }
+            console.log(calls.join('\n'));
+            """;
+        string script = Path.Combine(Path.GetTempPath(), "school-cart-buttons.js");
+        File.WriteAllText(script, draw);
+        using var run = Process.Start(new ProcessStartInfo("node", $"\"{script}\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })!;
+        var input = new StreamWriter(run.StandardInput.BaseStream, new UTF8Encoding(false));
+        input.Write(Get(app) + "\0" + stores.ToJsonString()); input.Close();
+        return run.StandardOutput.ReadToEnd().Split(['\n'], StringSplitOptions.RemoveEmptyEntries);
+    }
+
     /// <summary>All that the stand-in holds (its GET /): spreadsheets as displayed, projects, deployments.</summary>
     public JsonNode Held() => JsonNode.Parse(Http.GetStringAsync(Base + "/").Result)!;
 

@@ -102,6 +102,9 @@ public sealed class WebAppTests : IDisposable
         var edited = Store("교구몰");
         Assert.Equal("동시사용가능", Status(edited));
         Assert.Equal("https://b.example/", (string)edited!["url"]!);
+        // A shop named with an apostrophe keeps working buttons on the page.
+        Ok(Run("addStore", token, "0456", "Kid's 몰", "https://c.example/", "신호등"));
+        Assert.Contains("start(Kid's 몰)", google.Buttons(app, Run("getState", token)!["stores"]!));
 
         Ok(Run("startUse", token, "옥션", "홍길동", "도서"));
         Refused("사용 중인 쇼핑몰은 수정할 수 없습니다.", Run("updateStore", token, "0456", "옥션", "옥션2", "https://a.example/", "신호등"));
