@@ -123,7 +123,7 @@ public sealed class InstallerForm : Form
         // Binding a TcpListener to port 0 gets a free loopback port from the OS. It is released at
         // once so HttpListener can take it. Another process could claim the port in the gap; in
         // that case listener.Start throws and the install fails at step 1.
-        var l0=new TcpListener(IPAddress.Loopback,0); l0.Start(); int port=((IPEndPoint)l0.LocalEndpoint).Port; l0.Stop();
+        var probe=new TcpListener(IPAddress.Loopback,0); probe.Start(); int port=((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
         // The redirect URI must match byte for byte in the authorization request and in the token
         // exchange. That includes the trailing slash, which HttpListener also requires on its
         // prefixes.
